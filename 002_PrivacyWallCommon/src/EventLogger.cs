@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace PrivacyWall.Common
+{
+    public static class EventLogger
+    {
+        public static void Trace(string message)
+        {
+        }
+
+        public static void Info(string message)
+        {
+        }
+
+        public static void Error(string message)
+        {
+            var eventLog = new EventLog
+            {
+                Source = @"Application"
+            };
+
+            var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+
+            eventLog.WriteEntry(string.Format("{0}\r\n{1}", assemblyName, message), EventLogEntryType.Error, 0, 0);
+        }
+
+        public static void Error(Exception ex, string message = "")
+        {
+            Error(string.IsNullOrEmpty(message) ? ex.Message : string.Format("{0}\r\n{1}", message, ex.Message));
+        }
+    }
+}
