@@ -12,9 +12,20 @@ namespace PrivacyWall.Common
 
         public static void Info(string message)
         {
+            WriteEntry(message, EventLogEntryType.Information);
         }
 
         public static void Error(string message)
+        {
+            WriteEntry(message, EventLogEntryType.Error);
+        }
+
+        public static void Error(Exception ex, string message = "")
+        {
+            Error(string.IsNullOrEmpty(message) ? ex.Message : string.Format("{0}\r\n{1}", message, ex.Message));
+        }
+
+        private static void WriteEntry(string message, EventLogEntryType type)
         {
             var eventLog = new EventLog
             {
@@ -23,12 +34,7 @@ namespace PrivacyWall.Common
 
             var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
 
-            eventLog.WriteEntry(string.Format("{0}\r\n{1}", assemblyName, message), EventLogEntryType.Error, 0, 0);
-        }
-
-        public static void Error(Exception ex, string message = "")
-        {
-            Error(string.IsNullOrEmpty(message) ? ex.Message : string.Format("{0}\r\n{1}", message, ex.Message));
+            eventLog.WriteEntry(string.Format("{0}\r\n{1}", assemblyName, message), type, 0, 0);
         }
     }
 }

@@ -132,9 +132,7 @@ namespace PrivacyWall.Common
             {
                 _signal.Reset();
 
-                using (var pipeListener = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous, 1, 1, security))
+                using (var pipeListener = CreatePipeListener(security))
                 {
                     var asyncResult = pipeListener.BeginWaitForConnection(_ => _signal.Set(), null);
 
@@ -198,9 +196,7 @@ namespace PrivacyWall.Common
             {
                 _signal.Reset();
 
-                using (var pipeListener = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous, 1, 1, security))
+                using (var pipeListener = CreatePipeListener(security))
                 {
                     var asyncResult = pipeListener.BeginWaitForConnection(_ => _signal.Set(), null);
 
@@ -237,6 +233,16 @@ namespace PrivacyWall.Common
                     }
                 }
             }
+        }
+
+        private NamedPipeServerStream CreatePipeListener(PipeSecurity security)
+        {
+            // Unix sockets have no ACL: there the listener is created without one
+            var pipeSecurity = (Environment.OSVersion.Platform == PlatformID.Unix) ? null : security;
+
+            return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
+                PipeTransmissionMode.Byte,
+                PipeOptions.Asynchronous, 1, 1, pipeSecurity);
         }
 
         private void WriteString(string outString, Stream stream, Encoding streamEncoding)
