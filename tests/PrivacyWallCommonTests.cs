@@ -16,7 +16,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SendMessageWithResponse_GetsTheListenersResponse_ThenNoListenerAfterStopListening()
+        public async Task SendMessageWithResponse_GetsTheListenersResponse_ThenNoListenerAfterStopListening()
         {
             const string pipeName = "RequestAndResponseTest";
             var listener = new NamedPipeService(pipeName);
@@ -27,8 +27,8 @@ namespace Tests
 
             // A listener that died leaves the sender waiting for ever: the test waits 10 s
             var response = Task.Run(() => sender.SendMessageWithResponse(new string('x', 100000)));
-            Assert.True(response.Wait(10000));
-            Assert.Equal("OK: 100000", response.Result);
+            Assert.Same(response, await Task.WhenAny(response, Task.Delay(10000)));
+            Assert.Equal("OK: 100000", await response);
             Assert.Null(thrown);
 
             // Lets the listener wait for its next connection, which StopListening ends
