@@ -52,6 +52,17 @@ namespace Tests
                 Assert.Contains("/PrivacyWallSetup.exe", _server.Requests);
                 Assert.Equal("2.0.0", InstalledVersion());
                 Assert.Single(AppProcesses("--autostart"));
+
+                // A failed download still starts the application that was told to quit
+                Install("1.0.0");
+                _server.Files.Remove("/PrivacyWallSetup.exe");
+                using (var autoUpdate = new AutoUpdate())
+                {
+                    await Assert.ThrowsAsync<Exception>(() => autoUpdate.UpdateApplication());
+                }
+
+                Assert.Single(AppProcesses("--autostart"));
+                Assert.Equal("1.0.0", InstalledVersion());
             }
             finally
             {

@@ -81,9 +81,15 @@ namespace AutoUpdateService
             if (!StopUpdatedApplication())
                 return;
 
-            await StartUpdater();
-
-            StartUpdatedApplication();
+            // The application is started again even when the update fails
+            try
+            {
+                await StartUpdater();
+            }
+            finally
+            {
+                StartUpdatedApplication();
+            }
         }
 
         #endregion
@@ -302,7 +308,7 @@ namespace AutoUpdateService
         {
             EventLogger.Info(string.Format("Starting installer file {0}...", fullFileName));
 
-            var process = new Process
+            using (var process = new Process
             {
                 StartInfo =
                 {
@@ -311,13 +317,14 @@ namespace AutoUpdateService
                     FileName = fullFileName,
                     Arguments = "/SP- /VERYSILENT /SUPPRESSMSGBOXES /UPDATE"
                 }
-            };
+            })
+            {
+                process.Start();
+                EventLogger.Info(string.Format("Installer file {0} started successfully", fullFileName));
 
-            process.Start();
-            EventLogger.Info(string.Format("Installer file {0} started successfully", fullFileName));
-
-            process.WaitForExit();
-            EventLogger.Info(string.Format("Installer file {0} finished", fullFileName));
+                process.WaitForExit();
+                EventLogger.Info(string.Format("Installer file {0} finished", fullFileName));
+            }
         }
 
         #endregion
@@ -387,7 +394,9 @@ namespace AutoUpdateService
             }
             finally
             {
-                _timer.Start();
+                // A service stopped during the update has disposed the timer
+                if (!_disposed)
+                    _timer.Start();
             }
         }
 

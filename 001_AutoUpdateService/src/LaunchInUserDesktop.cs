@@ -25,7 +25,7 @@ namespace AutoUpdateService
             var index = command.IndexOf(Extension, StringComparison.OrdinalIgnoreCase);
             var end = (index < 0) ? command.Length : index + Extension.Length;
 
-            var process = new Process
+            using (var process = new Process
             {
                 StartInfo =
                 {
@@ -33,9 +33,10 @@ namespace AutoUpdateService
                     FileName = command.Substring(0, end),
                     Arguments = command.Substring(end).Trim()
                 }
-            };
-
-            process.Start();
+            })
+            {
+                process.Start();
+            }
         }
 
         #endregion

@@ -27,14 +27,15 @@ namespace PrivacyWall.Common
 
         private static void WriteEntry(string message, EventLogEntryType type)
         {
-            var eventLog = new EventLog
+            using (var eventLog = new EventLog
             {
                 Source = @"Application"
-            };
+            })
+            {
+                var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
 
-            var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
-
-            eventLog.WriteEntry(string.Format("{0}\r\n{1}", assemblyName, message), type, 0, 0);
+                eventLog.WriteEntry(string.Format("{0}\r\n{1}", assemblyName, message), type, 0, 0);
+            }
         }
     }
 }

@@ -58,6 +58,7 @@ namespace PrivacyWall.Common
             {
                 encoding = Encoding.Unicode;
             }
+            _signal.Reset();
             Task.Factory.StartNew(() => Listen(messageReceived, encoding));
         }
 
@@ -95,6 +96,7 @@ namespace PrivacyWall.Common
             {
                 encoding = Encoding.Unicode;
             }
+            _signal.Reset();
             Task.Factory.StartNew(() => ListenWithResponse(messageReceived, encoding));
         }
 
@@ -130,8 +132,6 @@ namespace PrivacyWall.Common
 
             while (true)
             {
-                _signal.Reset();
-
                 using (var pipeListener = CreatePipeListener(security))
                 {
                     var asyncResult = pipeListener.BeginWaitForConnection(_ => _signal.Set(), null);
@@ -140,6 +140,7 @@ namespace PrivacyWall.Common
 
                     if (asyncResult.IsCompleted)
                     {
+                        _signal.Reset();
                         pipeListener.EndWaitForConnection(asyncResult);
 
                         try
@@ -194,8 +195,6 @@ namespace PrivacyWall.Common
 
             while (true)
             {
-                _signal.Reset();
-
                 using (var pipeListener = CreatePipeListener(security))
                 {
                     var asyncResult = pipeListener.BeginWaitForConnection(_ => _signal.Set(), null);
@@ -204,6 +203,7 @@ namespace PrivacyWall.Common
 
                     if (asyncResult.IsCompleted)
                     {
+                        _signal.Reset();
                         pipeListener.EndWaitForConnection(asyncResult);
 
                         try
@@ -216,7 +216,7 @@ namespace PrivacyWall.Common
                                 responseMessage = messageReceived(message);
                             }
 
-                            WriteString(responseMessage, pipeListener, encoding);
+                            WriteString(responseMessage ?? string.Empty, pipeListener, encoding);
                         }
                         catch (Exception ex)
                         {
@@ -327,7 +327,10 @@ namespace PrivacyWall.Common
 
             // Read header signature
             var signature = new byte[_bundleHeaderSignature.Length];
-            stream.Read(signature, 0, _bundleHeaderSignature.Length);
+            for (int i = 0; i < signature.Length; i++)
+            {
+                signature[i] = (byte) stream.ReadByte();
+            }
 
             bool validSignature =
                 !_bundleHeaderSignature.Where((v, i) => signature[i] != v /* Different signatures */).Any(); // All items are the same
@@ -367,7 +370,7 @@ namespace PrivacyWall.Common
                 }
                 bytesRead += count;
             }
-            return chunkOffset + chunkSize;
+            return chunkOffset + bytesRead;
         }
 
         #region Byte data conversion
