@@ -30,7 +30,7 @@ export MONO_IOMAP=all MONO_REGISTRY_PATH=$dir/registry MONO_EVENTLOG_TYPE=local:
 python3 -m http.server 8765 --bind 127.0.0.1 --directory "$dir/server" > "$dir/server.log" 2>&1 &
 server=$!
 "$dir/app/PrivacyWall/PrivacyWall.exe" &
-mono-service --debug -l:"$dir/AutoUpdateService.lock" "$root/001_AutoUpdateService/$bin/AutoUpdateService.exe" &
+mono-service --debug -l:"$dir/AutoUpdateService.lock" "$root/AutoUpdateService/$bin/AutoUpdateService.exe" &
 service=$!
 trap 'kill -TERM $service' INT TERM
 wait $service || wait $service || true
