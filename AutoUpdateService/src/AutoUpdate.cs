@@ -98,11 +98,11 @@ namespace AutoUpdateService
 
         private NamedPipeService GetNamedPipeTransmitter()
         {
-            var namedPipeTransmitter = new NamedPipeService("PrivacyWallNamedPipe");
+            var namedPipeTransmitter = new NamedPipeService(Constants.NamedPipeName);
             namedPipeTransmitter.ExceptionThrown += OnNamedPipeTransmitterExceptionThrown;
 
             EventLogger.Info(string.Format("NamedPipes transmitter initialized successfully (named pipe: \"{0}\")",
-                "PrivacyWallNamedPipe"));
+                Constants.NamedPipeName));
 
             return namedPipeTransmitter;
         }
@@ -119,7 +119,7 @@ namespace AutoUpdateService
 
         private bool ProcessMessageResponse(NamedPipeMessage message, NamedPipeMessage responseMessage)
         {
-            if (responseMessage.Type == "OK")
+            if (responseMessage.Type == Constants.SuccessResponse)
                 return true;
 
             var data = (responseMessage.HasData ? string.Format(". {0}", responseMessage.Data) : string.Empty);
@@ -215,7 +215,7 @@ namespace AutoUpdateService
             if (!IsProcessStarted())
                 return true;
 
-            return SendMessage(new NamedPipeMessage("Quit")) && IsProcessExited();
+            return SendMessage(new NamedPipeMessage(Constants.QuitCommand)) && IsProcessExited();
         }
 
         private bool IsProcessStarted()
