@@ -179,20 +179,20 @@ namespace AutoUpdateService
         {
             foreach (var uninstallKey in _uninstallKeys)
             {
-                using (var key0 = Registry.LocalMachine.OpenSubKey(uninstallKey))
+                using (var uninstallRegistryKey = Registry.LocalMachine.OpenSubKey(uninstallKey))
                 {
-                    if (null == key0)
+                    if (null == uninstallRegistryKey)
                         continue;
 
-                    foreach (var name in key0.GetSubKeyNames())
+                    foreach (var name in uninstallRegistryKey.GetSubKeyNames())
                     {
-                        using (var key1 = key0.OpenSubKey(name))
+                        using (var productKey = uninstallRegistryKey.OpenSubKey(name))
                         {
-                            var productName = (string)key1?.GetValue("DisplayName");
+                            var productName = (string)productKey?.GetValue("DisplayName");
                             if ((null == productName) || (productName != AppName))
                                 continue;
 
-                            var versionStr = (string)key1.GetValue("DisplayVersion");
+                            var versionStr = (string)productKey.GetValue("DisplayVersion");
                             Version version;
                             if (!Version.TryParse(versionStr, out version))
                                 throw new Exception(string.Format("Invalid local version format ({0})", versionStr));
@@ -344,20 +344,20 @@ namespace AutoUpdateService
         {
             foreach (var uninstallKey in _uninstallKeys)
             {
-                using (var key0 = Registry.LocalMachine.OpenSubKey(uninstallKey))
+                using (var uninstallRegistryKey = Registry.LocalMachine.OpenSubKey(uninstallKey))
                 {
-                    if (null == key0)
+                    if (null == uninstallRegistryKey)
                         continue;
 
-                    foreach (var name in key0.GetSubKeyNames())
+                    foreach (var name in uninstallRegistryKey.GetSubKeyNames())
                     {
-                        using (var key1 = key0.OpenSubKey(name))
+                        using (var productKey = uninstallRegistryKey.OpenSubKey(name))
                         {
-                            var productName = (string)key1?.GetValue("DisplayName");
+                            var productName = (string)productKey?.GetValue("DisplayName");
                             if ((null == productName) || (productName != AppName))
                                 continue;
 
-                            var location = (string)key1.GetValue("InstallLocation");
+                            var location = (string)productKey.GetValue("InstallLocation");
                             var fullFileName = string.Format(@"{0}{1}\{2}.exe", location, AppName, AppName);
                             EventLogger.Info(string.Format("Application file name is {0}", fullFileName));
 
