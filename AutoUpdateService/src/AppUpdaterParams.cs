@@ -1,5 +1,3 @@
-using System;
-
 namespace AutoUpdateService
 {
     /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;

@@ -1,7 +1,5 @@
 using PrivacyWall.Common;
 using System;
-using System.ComponentModel;
-using System.Runtime.ConstrainedExecution;
 
 namespace AutoUpdateService
 {

@@ -75,9 +75,7 @@ namespace PrivacyWall.Common
                 {
                     pipe.Connect(TimeOut);
                     WriteString(message, pipe, encoding);
-                    var response = ReadString(pipe, encoding);
-
-                    return response;
+                    return ReadString(pipe, encoding);
                 }
             }
             catch (Exception ex)
